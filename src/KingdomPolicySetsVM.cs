@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
-using TaleWorlds.CampaignSystem.Clan;
+using static TaleWorlds.CampaignSystem.Clan;
 using TaleWorlds.CampaignSystem.CharacterDevelopment;
 using TaleWorlds.CampaignSystem.ViewModelCollection.KingdomManagement;
 using TaleWorlds.Core;
@@ -164,7 +164,7 @@ namespace BLCharacterImport
 
 		public void ExecuteRefresh()
 		{
-			PolicySetSync.Request(force: true);
+			PolicySetSync.Request(askedByUser: true);
 		}
 
 		public void ExecuteShowDetails()
