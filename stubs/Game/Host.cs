@@ -63,7 +63,7 @@ namespace TaleWorlds.MountAndBlade
 
         /// <summary>The game's documents folder, made at start as the game does.</summary>
         public static string DocumentsFolder =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Mount and Blade II Bannerlord");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create), "Mount and Blade II Bannerlord");
 
         /// <summary>Reads the manifest, loads each submodule's DLL by assembly name and calls OnSubModuleLoad.</summary>
         public static ModuleInfo LoadModule(string subModuleXmlPath)
