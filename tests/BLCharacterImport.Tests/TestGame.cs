@@ -27,6 +27,7 @@ namespace BLCharacterImport.Tests
         public static readonly string DataFile;
         public static readonly string ApiBase;
         public const string Key = "alpha-key";
+        private static int _requestsRunning;
 
         static TestGame()
         {
@@ -42,6 +43,15 @@ namespace BLCharacterImport.Tests
             SiteServer.Start(port, DataFile);
             ApiBase = "http://127.0.0.1:" + port;
             UseKey(Key);
+            PlanSync.Scheduler = work =>
+            {
+                Interlocked.Increment(ref _requestsRunning);
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    work();
+                    Interlocked.Decrement(ref _requestsRunning);
+                });
+            };
             // The settings MCM keeps for the mod, as the player left them in the menu.
             string settings = Path.Combine(GameHost.DocumentsFolder, "Configs", "ModSettings", "Global", "BLCharacterImport");
             Directory.CreateDirectory(settings);
@@ -117,6 +127,9 @@ namespace BLCharacterImport.Tests
         /// <summary>A fresh build list from the website, through the mod's own sync.</summary>
         public static BuildListResult SyncBuilds()
         {
+            // A request already running may have started before the caller changed the website.
+            Assert.True(TickUntil(() => _requestsRunning == 0));
+            GameHost.Tick(1 / 60f);
             BuildListResult before = PlanSync.Builds;
             PlanSync.RequestBuilds(false);
             Assert.True(TickUntil(() => PlanSync.Builds != before));
