@@ -116,13 +116,16 @@ namespace TaleWorlds.Engine.GauntletUI
             return text.ToString();
         }
 
-        /// <summary>The player's click on the visible widget with this Id.</summary>
-        public void Click(string widgetId)
+        /// <summary>The player's click on the visible widget with this Id; a disabled one does nothing.</summary>
+        public bool Click(string widgetId)
         {
             BoundWidget widget = _root.Find(widgetId) ?? throw new InvalidOperationException("no visible widget " + widgetId + " in " + MovieName);
             if (!widget.Commands.TryGetValue("Click", out Action click))
                 throw new InvalidOperationException(widgetId + " has no click command");
+            if (widget.IsDisabled)
+                return false;
             click();
+            return true;
         }
     }
 
@@ -181,6 +184,8 @@ namespace TaleWorlds.Engine.GauntletUI
         public readonly Dictionary<string, Action> Commands = new Dictionary<string, Action>();
 
         private bool IsVisible => !(_values.FirstOrDefault(v => v.Key == "IsVisible").Value?.Invoke() is false);
+
+        public bool IsDisabled => _values.FirstOrDefault(v => v.Key == "IsDisabled").Value?.Invoke() is true;
 
         public static BoundWidget Bind(XmlElement element, object dataSource, string movie)
         {
