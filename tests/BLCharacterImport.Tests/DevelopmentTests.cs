@@ -186,5 +186,23 @@ namespace BLCharacterImport.Tests
                 TestGame.EditSite(data => Payload(data)["perks"] = perks);
             }
         }
+
+        [Fact]
+        public void WithoutTaomTheCareerBridgeTurnsItselfOff()
+        {
+            TestGame.NewCampaign();
+            TestGame.Settings.AutoCareer = true;
+            try
+            {
+                PlanStore.SetPlan(Hero.MainHero, new CharacterBuildDto { Id = 7, Name = "Career", Level = 9, Career = new CareerPlanDto { Id = "knight", Choices = { "knight_oath" } } });
+
+                Assert.False(TaomCareerBridge.IsAvailable);
+                Assert.DoesNotContain("career automat", TestGame.LogText);
+            }
+            finally
+            {
+                TestGame.Settings.AutoCareer = false;
+            }
+        }
     }
 }

@@ -12,6 +12,7 @@ using TaleWorlds.CampaignSystem.CharacterCreationContent;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
+using System.Collections.Generic;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -98,7 +99,7 @@ namespace BLCharacterImport.Tests
             Campaign campaign = GameHost.StartNewCampaign();
             if (MBInformationManager.ActiveMultiSelection != null)
                 MBInformationManager.AnswerMultiSelection(false);
-            var manager = ((CharacterCreationState)Game.Current.GameStateManager.ActiveState).CharacterCreationManager;
+            CharacterCreationManager manager = Manager;
             while (Game.Current.GameStateManager.ActiveState is CharacterCreationState)
             {
                 if (manager.CurrentMenu != null)
@@ -111,6 +112,35 @@ namespace BLCharacterImport.Tests
             }
             return campaign;
         }
+
+        public static CharacterCreationManager Manager => ((CharacterCreationState)Game.Current.GameStateManager.ActiveState).CharacterCreationManager;
+
+        /// <summary>Character creation driven by the mod with this build, the player leaving the face stage.</summary>
+        internal static string[] Create(CharacterBuildDto build, System.Action onFaceStage = null)
+        {
+            GameHost.StartNewCampaign();
+            MBInformationManager.AnswerMultiSelection(false);
+            int messages = TestGame.MessageCount;
+            ImportSession.PendingBuild = build;
+            CharacterCreationManager_ActivateStage_Patch.DriveCurrentStage(Manager, build);
+            onFaceStage?.Invoke();
+            Manager.NextStage();
+            TestGame.Tick(3f);
+            return TestGame.MessagesSince(messages);
+        }
+
+        internal static CharacterBuildDto Build(string culture, int age, string childhood) => new CharacterBuildDto
+        {
+            Name = "Test",
+            HasCreation = true,
+            Culture = culture,
+            StartingAge = age,
+            OriginChoices =
+            {
+                ["parents"] = "parent_merchants_option", ["childhood"] = childhood, ["education"] = "education_rider_option",
+                ["youth"] = "youth_guard_option", ["adulthood"] = "adulthood_duelist_option",
+            },
+        };
 
         /// <summary>The player's clan's companion with this id.</summary>
         public static Hero Companion(string id) => Clan.PlayerClan.Companions.First(h => h.StringId == id);
