@@ -64,7 +64,7 @@ namespace BLCharacterImport.Tests
             GameHost.LoadModule(Path.Combine(modules, "BannerlordDB", "SubModule.xml"));
         }
 
-        public static bool Taom => typeof(TestGame).Assembly.GetName().Name == "BLCharacterImport.TaomTests";
+        public static bool Taom => typeof(TestGame).Assembly.GetName().Name != "BLCharacterImport.Tests";
 
         public static BLImportSettings Settings => BLImportSettings.Instance;
 
