@@ -10,6 +10,12 @@ namespace BLCharacterImport.Tests
     public class OverlayTests
     {
         [Fact]
+        public void WithoutUIExtenderExTheModLoadsWithTheOverlayPicker()
+        {
+            Assert.Contains("BannerlordDB v1.3.0 loaded, Harmony patches applied, plan picker: overlay", TestGame.LogText);
+        }
+
+        [Fact]
         public void WhenThePickerMovieCannotLoadTheInquiryPickerTakesOver()
         {
             TestGame.NewCampaign();

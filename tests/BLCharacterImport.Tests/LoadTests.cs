@@ -14,8 +14,7 @@ namespace BLCharacterImport.Tests
         [Fact]
         public void TheGameLoadsTheModuleWhichPatchesTheGameAndAddsItsBehaviours()
         {
-            string picker = TestGame.Taom ? "overlay" : "UIExtenderEx";
-            Assert.Contains("BannerlordDB v1.3.0 loaded, Harmony patches applied, plan picker: " + picker, TestGame.LogText);
+            Assert.Contains("BannerlordDB v1.3.0 loaded, Harmony patches applied, plan picker: UIExtenderEx", TestGame.LogText);
             Assert.Contains("galridor.charimport", Harmony.GetPatchInfo(AccessTools.Method(typeof(ScreenBase), "AddLayer")).Owners);
 
             Campaign campaign = TestGame.NewCampaign();

@@ -15,10 +15,9 @@ namespace BLCharacterImport.Tests
 
             BuildListResult result = TestGame.SyncBuilds();
 
-            string[] expected = TestGame.Taom ? new[] { "Elven Knight" } : new[] { "Vlandian Duelist", "Imperial Envoy", "Company Archer" };
             Assert.Null(result.Error);
-            Assert.Equal(expected, result.Builds.Select(b => b.Name));
-            Assert.Contains("sync builds: ok, " + expected.Length + " builds", TestGame.LogText);
+            Assert.Equal(new[] { "Vlandian Duelist", "Imperial Envoy", "Company Archer" }, result.Builds.Select(b => b.Name));
+            Assert.Contains("sync builds: ok, 3 builds", TestGame.LogText);
         }
 
         [Fact]
@@ -73,7 +72,7 @@ namespace BLCharacterImport.Tests
             {
                 // The file MCM keeps was read for the listed settings only: the career setting is listed with TAOM alone.
                 Assert.Equal(TestGame.ApiBase, ImportConfig.ApiBase);
-                Assert.Equal(TestGame.Taom, TestGame.Settings.AutoCareer);
+                Assert.False(TestGame.Settings.AutoCareer);
                 Assert.Equal("none", ImportConfig.KeySource);
 
                 File.WriteAllText(tokenFile, "# key\ntoken = beta-key\n");
