@@ -31,6 +31,7 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection.CharacterDeveloper
     /// <summary>The character developer: the clan's heroes, one of them selected.</summary>
     public class CharacterDeveloperVM : ViewModel
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public CharacterDeveloperVM()
         {
             foreach (Hero hero in Clan.PlayerClan.Heroes.Concat(Clan.PlayerClan.Companions))
