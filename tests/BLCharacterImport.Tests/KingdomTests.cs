@@ -72,6 +72,8 @@ namespace BLCharacterImport.Tests
             TestGame.Tick(0.1f);
 
             int messages = TestGame.MessageCount;
+            panel.Click("RefreshButton");
+            Assert.True(TestGame.TickUntil(() => TestGame.MessagesSince(messages).Contains("BannerlordDB: policy sets refreshed (2).")));
             Assert.True(panel.Click("EnactButton"));
 
             Assert.Contains(SenateSetDone, TestGame.MessagesSince(messages));

@@ -48,6 +48,11 @@ namespace BLCharacterImport.Tests
             vm.WeaponList.SelectedIndex = 2;
             Assert.Contains("BannerlordDB: 'Woodcutter's Axe' not loaded: the current crafting order needs another weapon class.", TestGame.MessagesSince(messages));
 
+            messages = TestGame.MessageCount;
+            picker.Click("WeaponRefreshButton");
+            Assert.True(TestGame.TickUntil(() => TestGame.MessagesSince(messages).Contains("BannerlordDB: weapons refreshed (2).")));
+            Assert.Contains("[GalriDor: load weapon...] | Falchion", picker.Write());
+
             crafting.CraftingHeroPopup.IsVisible = true;
             Assert.Contains("BLDBCraftPickerRoot (hidden)", picker.Write());
             crafting.CraftingHeroPopup.IsVisible = false;

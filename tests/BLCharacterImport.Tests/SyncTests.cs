@@ -21,6 +21,31 @@ namespace BLCharacterImport.Tests
         }
 
         [Fact]
+        public void AFailingSyncKeepsTheLastListLogsItsErrorOnceAndTellsThePlayerOnlyWhenAsked()
+        {
+            TestGame.NewCampaign();
+            BuildListResult kept = TestGame.SyncBuilds();
+            int logLines = TestGame.LogText.Split('\n').Length;
+            int messages = TestGame.MessageCount;
+            TestGame.UseKey("wrong-key");
+            try
+            {
+                PlanSync.RequestBuilds(true);
+                TestGame.Drain();
+                PlanSync.RequestBuilds(false);
+                TestGame.Drain();
+            }
+            finally
+            {
+                TestGame.UseKey(TestGame.Key);
+            }
+
+            Assert.Same(kept, PlanSync.Builds);
+            Assert.Single(TestGame.LogText.Split('\n').Skip(logLines), line => line.Contains("sync builds: Could not connect to BannerlordDB (HTTP 401)"));
+            Assert.Single(TestGame.MessagesSince(messages), m => m.StartsWith("BannerlordDB: could not refresh plans: Could not connect to BannerlordDB (HTTP 401)"));
+        }
+
+        [Fact]
         public void ABlankKeyAWrongKeyAndABodyWithoutTheListEachGiveTheirMessage()
         {
             // Nothing listens on port 1, so a request would fail with another message.

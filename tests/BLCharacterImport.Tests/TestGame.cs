@@ -158,12 +158,18 @@ namespace BLCharacterImport.Tests
         public static BuildListResult SyncBuilds()
         {
             // A request already running may have started before the caller changed the website.
-            Assert.True(TickUntil(() => _requestsRunning == 0));
-            GameHost.Tick(1 / 60f);
+            Drain();
             BuildListResult before = PlanSync.Builds;
             PlanSync.RequestBuilds(false);
             Assert.True(TickUntil(() => PlanSync.Builds != before));
             return PlanSync.Builds;
+        }
+
+        /// <summary>Waits for the running background requests and applies their results.</summary>
+        public static void Drain()
+        {
+            Assert.True(TickUntil(() => _requestsRunning == 0));
+            GameHost.Tick(1 / 60f);
         }
 
         public static int MessageCount => InformationManager.Messages.Count;
