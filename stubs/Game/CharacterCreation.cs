@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using TaleWorlds.CampaignSystem.Extensions;
+using TaleWorlds.Core;
 
 namespace TaleWorlds.CampaignSystem.CharacterCreationContent
 {
@@ -109,8 +110,8 @@ namespace TaleWorlds.CampaignSystem.CharacterCreationContent
                 cultures == null ? null : (Func<CharacterCreationManager, bool>)(manager => cultures.Split(',').Contains(Hero.MainHero.Culture.StringId)),
                 hero =>
                 {
-                    foreach (string skill in skills)
-                        hero.SetSkillValue(Skills.All.First(s => s.StringId == skill), hero.GetSkillValue(Skills.All.First(s => s.StringId == skill)) + 10);
+                    foreach (SkillObject skill in Skills.All.Where(s => skills.Contains(s.StringId)))
+                        hero.SetSkillValue(skill, hero.GetSkillValue(skill) + 10);
                 });
 
         private static NarrativeMenuOption Age(string id, int age) => new NarrativeMenuOption(id, null, hero => hero.Age = age);

@@ -74,8 +74,9 @@ namespace TaleWorlds.MountAndBlade
             XmlElement root = manifest.DocumentElement;
             var module = new ModuleInfo(Value(root, "Id"), Value(root, "Name"), Value(root, "Version"),
                 Path.GetDirectoryName(Path.GetFullPath(subModuleXmlPath)));
-            if (ModuleHelper.Loaded.Any(m => m.Id == module.Id))
-                return ModuleHelper.Loaded.First(m => m.Id == module.Id);
+            ModuleInfo loaded = ModuleHelper.Loaded.FirstOrDefault(m => m.Id == module.Id);
+            if (loaded != null)
+                return loaded;
             ModuleHelper.Loaded.Add(module);
             foreach (XmlNode subModule in root.SelectNodes("SubModules/SubModule"))
             {

@@ -120,11 +120,11 @@ namespace TaleWorlds.Engine.GauntletUI
         public bool Click(string widgetId)
         {
             BoundWidget widget = _root.Find(widgetId) ?? throw new InvalidOperationException("no visible widget " + widgetId + " in " + MovieName);
-            if (!widget.Commands.TryGetValue("Click", out Action click))
+            if (!widget.Commands.TryGetValue("Click", out (string Method, Action Invoke) click))
                 throw new InvalidOperationException(widgetId + " has no click command");
             if (widget.IsDisabled)
                 return false;
-            click();
+            click.Invoke();
             return true;
         }
     }
@@ -179,9 +179,8 @@ namespace TaleWorlds.Engine.GauntletUI
             _id = id;
         }
 
-        private readonly Dictionary<string, string> _commandMethods = new Dictionary<string, string>();
-
-        public readonly Dictionary<string, Action> Commands = new Dictionary<string, Action>();
+        /// <summary>Each command (Click, HoverBegin...) with the data source's method it calls.</summary>
+        public readonly Dictionary<string, (string Method, Action Invoke)> Commands = new Dictionary<string, (string Method, Action Invoke)>();
 
         private bool IsVisible => !(_values.FirstOrDefault(v => v.Key == "IsVisible").Value?.Invoke() is false);
 
@@ -204,8 +203,7 @@ namespace TaleWorlds.Engine.GauntletUI
                     if (target != null && method == null)
                         throw Error(movie, attribute.Value + " is not a method of " + target.GetType().Name);
                     string command = attribute.Name.Substring("Command.".Length);
-                    widget.Commands[command] = () => method?.Invoke(target, null);
-                    widget._commandMethods[command] = attribute.Value;
+                    widget.Commands[command] = (attribute.Value, () => method?.Invoke(target, null));
                     continue;
                 }
                 string name = BindingName(attribute.Value);
@@ -279,8 +277,8 @@ namespace TaleWorlds.Engine.GauntletUI
             }
             foreach (KeyValuePair<string, Func<object>> value in _values.Where(v => v.Key != "IsVisible"))
                 text.Append(' ').Append(value.Key).Append("=\"").Append(value.Value()).Append('"');
-            foreach (KeyValuePair<string, string> command in _commandMethods)
-                text.Append(' ').Append(command.Key).Append("->").Append(command.Value);
+            foreach (KeyValuePair<string, (string Method, Action Invoke)> command in Commands)
+                text.Append(' ').Append(command.Key).Append("->").Append(command.Value.Method);
             text.AppendLine();
             foreach (BoundWidget child in _children)
                 child.Write(text, depth + 1);
