@@ -19,7 +19,7 @@ namespace BLCharacterImport.Tests
         {
             TestGame.NewCampaign();
             Hero hero = Hero.MainHero;
-            hero.HeroDeveloper.ChangeSkillLevel(DevelopmentTestsShared.Crossbow, (level - 1) * 20);
+            hero.HeroDeveloper.ChangeSkillLevel(TestGame.Skill("crossbow"), (level - 1) * 20);
             ((CareerDataService)Careers).SetCareer(hero.StringId, "knight");
             return hero;
         }
@@ -108,10 +108,5 @@ namespace BLCharacterImport.Tests
             Assert.Contains("GalriDor: the build needs race 'elf' (now 'dwarf'). Choose it on the appearance screen; the background is filled automatically when the race matches.", shown);
             Assert.Empty(TestGame.Manager.SelectedOptions);
         }
-    }
-
-    internal static class DevelopmentTestsShared
-    {
-        public static SkillObject Crossbow => TaleWorlds.CampaignSystem.Extensions.Skills.All.First(s => s.StringId == "crossbow");
     }
 }

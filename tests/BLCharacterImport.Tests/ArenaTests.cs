@@ -2,6 +2,7 @@ using System.Linq;
 using TaleWorlds.CampaignSystem;
 using Xunit;
 using static BLCharacterImport.Tests.DevelopmentTests;
+using static BLCharacterImport.Tests.TestGame;
 
 namespace BLCharacterImport.Tests
 {

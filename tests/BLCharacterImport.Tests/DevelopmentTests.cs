@@ -4,21 +4,15 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.CharacterDevelopment;
-using TaleWorlds.CampaignSystem.Extensions;
 using TaleWorlds.Core;
 using TaleWorlds.MountAndBlade;
 using Xunit;
+using static BLCharacterImport.Tests.TestGame;
 
 namespace BLCharacterImport.Tests
 {
     public class DevelopmentTests
     {
-        internal static SkillObject Skill(string id) => Skills.All.First(s => s.StringId == id);
-
-        internal static CharacterAttribute Attribute(string id) => Attributes.All.First(a => a.StringId == id);
-
-        internal static PerkObject Perk(string id) => PerkObject.All.First(p => p.StringId == id);
-
         internal static CharacterBuildDto Plan(string name, string skills, string attributes, params string[] perks)
         {
             var plan = new CharacterBuildDto { Id = name.GetHashCode(), Name = name };

@@ -54,12 +54,12 @@ namespace BLCharacterImport.Tests
             Movies(screen).Single(m => m.Write().Contains("PlanRefreshButton")).Click("PlanRefreshButton");
             Assert.True(TestGame.TickUntil(() => TestGame.MessagesSince(messages).Contains("BannerlordDB: plans refreshed (" + builds.Count + ").")));
 
-            Assert.False(ira.GetPerkValue(PerkObjectById("OneHandedWrappedHandles")));
+            Assert.False(ira.GetPerkValue(TestGame.Perk("OneHandedWrappedHandles")));
             Game.Current.GameStateManager.PopState();
             Assert.False(DeveloperSession.IsOpen);
             Assert.Null(PlanPickerLayer.Active);
             Assert.Empty(Movies(screen));
-            Assert.True(ira.GetPerkValue(PerkObjectById("OneHandedWrappedHandles")));
+            Assert.True(ira.GetPerkValue(TestGame.Perk("OneHandedWrappedHandles")));
         }
 
         [Fact]
@@ -77,8 +77,5 @@ namespace BLCharacterImport.Tests
             Assert.Equal(0, PlanPickerLayer.Active.PlanList.SelectedIndex);
             Game.Current.GameStateManager.PopState();
         }
-
-        internal static TaleWorlds.CampaignSystem.CharacterDevelopment.PerkObject PerkObjectById(string id) =>
-            TaleWorlds.CampaignSystem.CharacterDevelopment.PerkObject.All.First(p => p.StringId == id);
     }
 }

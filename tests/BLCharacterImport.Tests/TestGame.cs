@@ -9,6 +9,8 @@ using BLCharacterImport;
 using Site;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.CharacterCreationContent;
+using TaleWorlds.CampaignSystem.CharacterDevelopment;
+using TaleWorlds.CampaignSystem.Extensions;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
@@ -141,6 +143,12 @@ namespace BLCharacterImport.Tests
                 ["youth"] = "youth_guard_option", ["adulthood"] = "adulthood_duelist_option",
             },
         };
+
+        public static SkillObject Skill(string id) => Skills.All.First(s => s.StringId == id);
+
+        public static CharacterAttribute Attribute(string id) => Attributes.All.First(a => a.StringId == id);
+
+        public static PerkObject Perk(string id) => PerkObject.All.First(p => p.StringId == id);
 
         /// <summary>The player's clan's companion with this id.</summary>
         public static Hero Companion(string id) => Clan.PlayerClan.Companions.First(h => h.StringId == id);
