@@ -23,7 +23,7 @@ namespace BLCharacterImport
         public static bool PickerOpen;
         /// <summary>
         /// Holds stage types, not instances, so a stage type is driven at most once per creation
-        /// state.
+        /// state; a narrative stage stopped for the race is removed and driven again.
         /// </summary>
         public static readonly HashSet<System.Type> DrivenStages = new HashSet<System.Type>();
     }
@@ -143,7 +143,8 @@ namespace BLCharacterImport
             string stageName = stage == null ? "none" : stage.GetType().Name;
             ImportLog.Write("stage activated: " + stageName + " (build '" + build.Name + "')");
 
-            // Drive each stage type once, so returning to it does not re-apply the build.
+            // Drive each stage type once, so returning to it does not re-apply the build (unless
+            // the narrative runner stopped it for the race).
             if (stage == null || !ImportSession.DrivenStages.Add(stage.GetType()))
             {
                 return;

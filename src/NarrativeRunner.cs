@@ -52,7 +52,9 @@ namespace BLCharacterImport
             // than after the next delay.
             if (!AutoBuilder.RaceMatches(build, out string raceMessage))
             {
-                Stop("race does not match the build, background left to player");
+                Stop("race does not match the build, background waits for the race");
+                // Driven again when the player comes back to the stage with the build's race.
+                ImportSession.DrivenStages.Remove(state.CharacterCreationManager.CurrentStage.GetType());
                 InformationManager.DisplayMessage(new InformationMessage(raceMessage));
                 return;
             }

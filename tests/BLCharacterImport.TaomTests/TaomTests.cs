@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using TAOM;
 using TAOM.Features.CareerSystem;
@@ -107,6 +108,22 @@ namespace BLCharacterImport.Tests
 
             Assert.Contains("GalriDor: the build needs race 'elf' (now 'dwarf'). Choose it on the appearance screen; the background is filled automatically when the race matches.", shown);
             Assert.Empty(TestGame.Manager.SelectedOptions);
+
+            // Back to the appearance screen, the build's race chosen, Next: the background is filled.
+            int messages = TestGame.MessageCount;
+            TestGame.Manager.ActivateStage(1);
+            CharacterObject.PlayerCharacter.Race = 1;
+            TestGame.Manager.NextStage();
+            Assert.True(TestGame.TickUntil(() => TestGame.MessagesSince(messages).Contains("BannerlordDB: background and starting age applied."), 4f));
+            Assert.Equal(new Dictionary<string, string>
+            {
+                ["narrative_parent_menu"] = "parent_merchants_option",
+                ["narrative_childhood_menu"] = "childhood_hunter_option",
+                ["narrative_education_menu"] = "education_rider_option",
+                ["narrative_youth_menu"] = "youth_guard_option",
+                ["narrative_adulthood_menu"] = "adulthood_duelist_option",
+                ["narrative_age_selection_menu"] = "age_selection_young_adult_option",
+            }, TestGame.Manager.SelectedOptions);
         }
     }
 }
