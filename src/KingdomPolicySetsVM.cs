@@ -417,6 +417,10 @@ namespace BLCharacterImport
 				list.Add("failed " + string.Join(", ", result.Failed));
 			}
 			string text = ((list.Count == 0) ? "nothing changed" : string.Join("; ", list));
+			if (result.UnknownIds.Count > 0)
+			{
+				text = text + "; not in this game version, skipped: " + string.Join(", ", result.UnknownIds);
+			}
 			// Influence spent is always appended, even when nothing changed.
 			text = text + ". Spent " + result.InfluenceSpent + " influence.";
 			if (result.StopReason != null)

@@ -18,7 +18,7 @@ namespace BLCharacterImport.Tests
     {
         private static readonly PolicyObject[] SenateSet = { DefaultPolicies.Senate, DefaultPolicies.MilitaryCoronae, DefaultPolicies.Citizenship, DefaultPolicies.FeudalInheritance };
 
-        private const string SenateSetDone = "GalriDor: set Senate and Coronae: enacted Senate, Military Coronae, Citizenship; repealed Land Tax. Spent 220 influence.";
+        private const string SenateSetDone = "GalriDor: set Senate and Coronae: enacted Senate, Military Coronae, Citizenship; repealed Land Tax; not in this game version, skipped: policy_wergild. Spent 220 influence.";
 
         /// <summary>The player opens the kingdom screen's policy tab; returns the screen and the panel's movie once the sets are in.</summary>
         private static (GauntletKingdomScreen Screen, GauntletMovieIdentifier Panel) OpenPolicies()
@@ -126,7 +126,7 @@ namespace BLCharacterImport.Tests
 
             panel.Click("EnactButton");
 
-            Assert.Contains("GalriDor: set Senate and Coronae: nothing changed. Spent 0 influence. Stopped: Mercenaries cannot propose policies.", TestGame.MessagesSince(messages));
+            Assert.Contains("GalriDor: set Senate and Coronae: nothing changed; not in this game version, skipped: policy_wergild. Spent 0 influence. Stopped: Mercenaries cannot propose policies.", TestGame.MessagesSince(messages));
             Assert.Equal(new[] { DefaultPolicies.FeudalInheritance, DefaultPolicies.LandTax }, kingdom.ActivePolicies);
             Clan.PlayerClan.IsUnderMercenaryService = false;
             kingdom.AddDecision(new KingdomPolicyDecision(kingdom.RulingClan, DefaultPolicies.Senate), true);
