@@ -193,6 +193,7 @@ namespace BLCharacterImport
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                         status += " - key revoked or invalid; create a new key on the website and paste it in MCM.";
                 }
+                ex.Response?.Dispose();
                 error = "Could not connect to BannerlordDB" + status + ": " + ex.Message;
             }
             catch (Exception ex)

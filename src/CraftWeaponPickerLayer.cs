@@ -45,13 +45,14 @@ namespace BLCharacterImport
                 return; // already attached
             // Any earlier picker is released and unsubscribed first, so at most one is active.
             Detach();
+            CraftWeaponPickerVM vm = null;
             try
             {
                 System.Collections.Generic.List<SavedWeaponDto> items =
                     PlanSync.Weapons?.Weapons ?? new System.Collections.Generic.List<SavedWeaponDto>();
                 string error = PlanSync.Weapons == null ? NoDataText : null;
 
-                CraftWeaponPickerVM vm = new CraftWeaponPickerVM(screen, items, error);
+                vm = new CraftWeaponPickerVM(screen, items, error);
                 GauntletMovieIdentifier movie = gauntlet.LoadMovie(MovieName, vm);
                 _movie = movie;
                 _layer = gauntlet;
@@ -65,6 +66,7 @@ namespace BLCharacterImport
             catch (Exception ex)
             {
                 ImportLog.Write("craft weapon picker failed: " + ex);
+                vm?.StopWatching();
             }
         }
 
