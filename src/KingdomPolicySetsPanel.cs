@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
+using MCM.Abstractions;
+using MCM.Abstractions.Base;
 using MCM.Abstractions.Base.Global;
 using TaleWorlds.CampaignSystem.Election;
 using TaleWorlds.CampaignSystem.ViewModelCollection.KingdomManagement;
@@ -39,16 +43,16 @@ namespace BLCharacterImport
 		/// </summary>
 		public static void Queue(ScreenBase screen, ScreenLayer layer)
 		{
-			if (layer.Name == "KingdomScreen")
+			if (layer.Name == MainLayerName)
 			{
 				_screen = screen;
 				_pendingLayer = layer;
 				// DataSource is read by reflection off the concrete screen type; if absent, the
 				// panel never attaches and only this log line remains.
-				_dataSourceProperty = AccessTools.Property(((object)screen).GetType(), "DataSource");
+				_dataSourceProperty = AccessTools.Property(screen.GetType(), "DataSource");
 				if (_dataSourceProperty == null)
 				{
-					ImportLog.Write("policy sets panel: DataSource property not found on " + ((object)screen).GetType().FullName);
+					ImportLog.Write("policy sets panel: DataSource property not found on " + screen.GetType().FullName);
 				}
 			}
 		}
@@ -67,10 +71,10 @@ namespace BLCharacterImport
 				}
 				if (_active != null)
 				{
-					KingdomManagementVM kingdomManagementVM = CurrentDataSource();
+					KingdomManagementVM dataSource = CurrentDataSource();
 					// Hidden unless the policy tab is shown and no vote window, fief gift window,
 					// info window or inquiry is open, so it never overlays them.
-					_active.IsPanelVisible = ((kingdomManagementVM?.Policy?.Show).GetValueOrDefault() && !(kingdomManagementVM?.Decision?.IsActive).GetValueOrDefault() && !(kingdomManagementVM?.GiftFief?.IsOpen).GetValueOrDefault() && !_active.IsInfoOpen && !InformationManager.IsAnyInquiryActive());
+					_active.IsPanelVisible = dataSource?.Policy?.Show == true && dataSource?.Decision?.IsActive != true && dataSource?.GiftFief?.IsOpen != true && !_active.IsInfoOpen && !InformationManager.IsAnyInquiryActive();
 				}
 			}
 			catch (Exception ex)
@@ -90,7 +94,7 @@ namespace BLCharacterImport
 
 		public static void Attach(ScreenLayer layer)
 		{
-			if (!(layer is GauntletLayer gauntletLayer) || layer.Name != "KingdomScreen")
+			if (!(layer is GauntletLayer gauntletLayer) || layer.Name != MainLayerName)
 			{
 				return;
 			}
@@ -99,13 +103,13 @@ namespace BLCharacterImport
 			Detach();
 			try
 			{
-				KingdomPolicySetsVM kingdomPolicySetsVM = new KingdomPolicySetsVM();
+				KingdomPolicySetsVM vm = new KingdomPolicySetsVM();
 				// Filled from cached sets right away; the non-forced Request then fetches and
 				// SetsChanged reloads.
-				kingdomPolicySetsVM.Reload(PolicySetSync.Sets);
-				_movie = gauntletLayer.LoadMovie("BLDBPolicySets", kingdomPolicySetsVM);
+				vm.Reload(PolicySetSync.Sets);
+				_movie = gauntletLayer.LoadMovie(MovieName, vm);
 				_layer = gauntletLayer;
-				_active = kingdomPolicySetsVM;
+				_active = vm;
 				PolicySetSync.SetsChanged += OnSetsChanged;
 				PolicySetSync.Request();
 				ImportLog.Write("policy sets panel shown");
@@ -149,7 +153,7 @@ namespace BLCharacterImport
 				// Only one info window exists at a time; opening another releases the previous
 				// one.
 				CloseInfo();
-				_infoMovie = _layer.LoadMovie("BLDBPolicyInfo", info);
+				_infoMovie = _layer.LoadMovie(InfoMovieName, info);
 				if (_active != null)
 				{
 					_active.IsInfoOpen = true;
@@ -202,7 +206,7 @@ namespace BLCharacterImport
 		{
 			// Matched by type name so no compile-time reference to the sandbox UI assembly is
 			// needed.
-			if (ScreenTypes.IsOrDerivesFrom(((object)__instance).GetType(), "SandBox.GauntletUI.GauntletKingdomScreen"))
+			if (ScreenTypes.IsOrDerivesFrom(__instance.GetType(), "SandBox.GauntletUI.GauntletKingdomScreen"))
 			{
 				KingdomPolicySetsPanel.Queue(__instance, layer);
 			}
@@ -222,16 +226,16 @@ namespace BLCharacterImport
 
 		private static MethodBase TargetMethod()
 		{
-			return AccessTools.Method("MCM.Implementation.AttributeSettingsPropertyDiscoverer:GetProperties");
+			return AccessTools.Method(DiscovererMethod);
 		}
 
-		private static void Postfix(MCM.Abstractions.Base.BaseSettings settings, ref System.Collections.Generic.IEnumerable<MCM.Abstractions.ISettingsPropertyDefinition> __result)
+		private static void Postfix(BaseSettings settings, ref IEnumerable<ISettingsPropertyDefinition> __result)
 		{
 			if (settings is BLImportSettings && GameProfile.Detect() != "taom")
 			{
 				// Outside the "taom" profile the AutoCareer option is removed from the MCM menu
 				// for these settings only.
-				__result = System.Linq.Enumerable.Where(__result, (MCM.Abstractions.ISettingsPropertyDefinition definition) => !(definition is MCM.Abstractions.SettingsPropertyDefinition settingsPropertyDefinition) || !(settingsPropertyDefinition.Id == "AutoCareer"));
+				__result = __result.Where(definition => !(definition is SettingsPropertyDefinition property) || property.Id != "AutoCareer");
 			}
 		}
 	}
