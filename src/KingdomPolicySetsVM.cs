@@ -10,7 +10,6 @@ using TaleWorlds.Core.ViewModelCollection.Information;
 using TaleWorlds.Core.ViewModelCollection.Selector;
 using TaleWorlds.Library;
 using TaleWorlds.Localization;
-using TaleWorlds.ObjectSystem;
 
 namespace BLCharacterImport
 {
@@ -35,7 +34,7 @@ namespace BLCharacterImport
 		private bool _isPanelVisible;
 
 		[DataSourceProperty]
-		public HintViewModel RefreshHint { get; } = new HintViewModel(new TextObject("Refresh the policy sets from GalriDor"), null);
+		public HintViewModel RefreshHint { get; } = new HintViewModel(new TextObject("Refresh the policy sets from GalriDor"));
 
 		[DataSourceProperty]
 		public SelectorVM<SelectorItemVM> SetList
@@ -49,7 +48,7 @@ namespace BLCharacterImport
 				if (value != _setList)
 				{
 					_setList = value;
-					OnPropertyChangedWithValue(value, "SetList");
+					OnPropertyChangedWithValue(value, nameof(SetList));
 				}
 			}
 		}
@@ -66,7 +65,7 @@ namespace BLCharacterImport
 				if (value != _setButtonText)
 				{
 					_setButtonText = value;
-					OnPropertyChangedWithValue(value, "SetButtonText");
+					OnPropertyChangedWithValue(value, nameof(SetButtonText));
 				}
 			}
 		}
@@ -83,7 +82,7 @@ namespace BLCharacterImport
 				if (value != _statusText)
 				{
 					_statusText = value;
-					OnPropertyChangedWithValue(value, "StatusText");
+					OnPropertyChangedWithValue(value, nameof(StatusText));
 				}
 			}
 		}
@@ -100,7 +99,7 @@ namespace BLCharacterImport
 				if (value != _enactDisabled)
 				{
 					_enactDisabled = value;
-					OnPropertyChangedWithValue(value, "EnactDisabled");
+					OnPropertyChangedWithValue(value, nameof(EnactDisabled));
 				}
 			}
 		}
@@ -117,7 +116,7 @@ namespace BLCharacterImport
 				if (value != _isPanelVisible)
 				{
 					_isPanelVisible = value;
-					OnPropertyChangedWithValue(value, "IsPanelVisible");
+					OnPropertyChangedWithValue(value, nameof(IsPanelVisible));
 				}
 			}
 		}
@@ -142,18 +141,18 @@ namespace BLCharacterImport
 			StatusText = result?.Error ?? "";
 			// Keeps the previous choice by Id across a reload; if it is gone (or nothing was
 			// chosen) the first set is picked, and with no sets the selection becomes null.
-			int num = ((_selected == null) ? (-1) : _sets.FindIndex((PolicySetDto set) => set.Id == _selected.Id));
-			if (num < 0 && _sets.Count > 0)
+			int index = _selected == null ? -1 : _sets.FindIndex(set => set.Id == _selected.Id);
+			if (index < 0 && _sets.Count > 0)
 			{
-				num = 0;
+				index = 0;
 			}
-			_selected = ((num >= 0) ? _sets[num] : null);
+			_selected = index >= 0 ? _sets[index] : null;
 			// Refresh fires OnSetSelected; the flag makes that callback a no-op so it cannot
 			// overwrite _selected with an index from the old list.
 			_isRefreshing = true;
 			try
 			{
-				SetList.Refresh(_sets.Select((PolicySetDto set) => set.Name).ToList(), num, OnSetSelected);
+				SetList.Refresh(_sets.Select(set => set.Name).ToList(), index, OnSetSelected);
 			}
 			finally
 			{
@@ -169,7 +168,7 @@ namespace BLCharacterImport
 
 		public void ExecuteShowDetails()
 		{
-			KingdomPolicySetsPanel.OpenInfo(new KingdomPolicyInfoVM((_selected == null) ? "GalriDor policy sets" : ("GalriDor policy set: " + _selected.Name), BuildSummaryLines(), BuildPolicyRows(), BuildPerkRows(), KingdomPolicySetsPanel.CloseInfo));
+			KingdomPolicySetsPanel.OpenInfo(new KingdomPolicyInfoVM(_selected == null ? "GalriDor policy sets" : "GalriDor policy set: " + _selected.Name, BuildSummaryLines(), BuildPolicyRows(), BuildPerkRows(), KingdomPolicySetsPanel.CloseInfo));
 		}
 
 		public void ExecuteEnact()
@@ -183,7 +182,7 @@ namespace BLCharacterImport
 			{
 				// Unknown ids are passed on so the executor can report them; they are never
 				// enacted.
-				List<TaleWorlds.CampaignSystem.PolicyObject> targets = ResolvePolicies(_selected, out var unknown);
+				List<PolicyObject> targets = ResolvePolicies(_selected, out var unknown);
 				if (IsManualVoting)
 				{
 					StartManualRun(name, targets, unknown);
@@ -205,21 +204,21 @@ namespace BLCharacterImport
 			RefreshDetails();
 		}
 
-		private void StartManualRun(string name, List<TaleWorlds.CampaignSystem.PolicyObject> targets, List<string> unknown)
+		private void StartManualRun(string name, List<PolicyObject> targets, List<string> unknown)
 		{
 			// Checked up front because a blocked run would otherwise open no vote window and
 			// report nothing.
-			string text = KingdomPolicyExecutor.BlockReason();
-			if (text != null)
+			string blockReason = KingdomPolicyExecutor.BlockReason();
+			if (blockReason != null)
 			{
-				Message("set " + name + ": " + text);
+				Message("set " + name + ": " + blockReason);
 				return;
 			}
-			ManualPolicyRun.Start(new PolicySetRun(targets, unknown), KingdomPolicySetsPanel.OpenVoteWindow, KingdomPolicySetsPanel.IsVoteWindowBusy, delegate(PolicySetRunResult result)
+			ManualPolicyRun.Start(new PolicySetRun(targets, unknown), KingdomPolicySetsPanel.OpenVoteWindow, KingdomPolicySetsPanel.IsVoteWindowBusy, result =>
 			{
-				string text2 = DescribeResult(result);
-				Message("set " + name + ": " + text2);
-				ImportLog.Write("policy set " + name + " (manual votes): " + text2);
+				string text = DescribeResult(result);
+				Message("set " + name + ": " + text);
+				ImportLog.Write("policy set " + name + " (manual votes): " + text);
 				// Reloading rebuilds details, re-enabling Enact now that the manual run has ended.
 				KingdomPolicySetsPanel.RefreshActive();
 			});
@@ -237,7 +236,7 @@ namespace BLCharacterImport
 			if (!_isRefreshing)
 			{
 				int selectedIndex = selector.SelectedIndex;
-				_selected = ((selectedIndex >= 0 && selectedIndex < _sets.Count) ? _sets[selectedIndex] : null);
+				_selected = selectedIndex >= 0 && selectedIndex < _sets.Count ? _sets[selectedIndex] : null;
 				RefreshDetails();
 			}
 		}
@@ -262,7 +261,7 @@ namespace BLCharacterImport
 			}
 			// Enact stays enabled only if at least one planned step can pass its vote; a set the
 			// kingdom already matches yields no actions and so disables it.
-			return KingdomPolicyPlanner.BuildActions(PlayerClan.Kingdom, ResolvePolicies(_selected, out _)).Any((PolicyAction action) => action.Feasible);
+			return KingdomPolicyPlanner.BuildActions(PlayerClan.Kingdom, ResolvePolicies(_selected, out _)).Any(action => action.Feasible);
 		}
 
 		private List<string> BuildSummaryLines()
@@ -272,84 +271,84 @@ namespace BLCharacterImport
 				return new List<string> { _hasResult ? "No policy sets yet. Save one on galridor.com (Policy tab), then press the refresh button." : "Policy sets are still loading." };
 			}
 			Kingdom kingdom = PlayerClan.Kingdom;
-			List<TaleWorlds.CampaignSystem.PolicyObject> list = ResolvePolicies(_selected, out var unknown);
-			List<string> list2 = new List<string> { "Set: " + _selected.Name + " (" + list.Count + " policies)" };
+			List<PolicyObject> policies = ResolvePolicies(_selected, out var unknown);
+			List<string> lines = new List<string> { "Set: " + _selected.Name + " (" + policies.Count + " policies)" };
 			if (unknown.Count > 0)
 			{
-				list2.Add("Not in this game version, skipped: " + string.Join(", ", unknown));
+				lines.Add("Not in this game version, skipped: " + string.Join(", ", unknown));
 			}
-			string text = KingdomPolicyExecutor.BlockReason();
-			if (text != null)
+			string blockReason = KingdomPolicyExecutor.BlockReason();
+			if (blockReason != null)
 			{
-				list2.Add(text);
+				lines.Add(blockReason);
 				// When enacting is blocked, the plan and cost lines are skipped because no plan
 				// can run.
-				return list2;
+				return lines;
 			}
-			if (list.Count == 0)
+			if (policies.Count == 0)
 			{
-				list2.Add("Empty set: enacting it repeals every active policy.");
+				lines.Add("Empty set: enacting it repeals every active policy.");
 			}
 			if (!KingdomPolicyPlanner.IsPlayerRuler(kingdom))
 			{
-				list2.Add("Voting as lord: " + (IsManualVoting ? "manual, the game's vote window opens before each step." : "automatic, the mod votes for you (MCM: Automatic policy votes)."));
+				lines.Add("Voting as lord: " + (IsManualVoting ? "manual, the game's vote window opens before each step." : "automatic, the mod votes for you (MCM: Automatic policy votes)."));
 			}
-			List<PolicyAction> list3 = KingdomPolicyPlanner.BuildActions(kingdom, list);
-			List<PolicyAction> list4 = list3.Where((PolicyAction action) => action.Feasible).ToList();
-			list2.Add($"Enact {list3.Count((PolicyAction action) => !action.Repeal)}, repeal {list3.Count((PolicyAction action) => action.Repeal)}.");
-			if (list3.Count == 0)
+			List<PolicyAction> actions = KingdomPolicyPlanner.BuildActions(kingdom, policies);
+			List<PolicyAction> feasible = actions.Where(action => action.Feasible).ToList();
+			lines.Add($"Enact {actions.Count(action => !action.Repeal)}, repeal {actions.Count(action => action.Repeal)}.");
+			if (actions.Count == 0)
 			{
-				list2.Add("Nothing to change: the kingdom already has this set.");
+				lines.Add("Nothing to change: the kingdom already has this set.");
 			}
 			else
 			{
 				// Only feasible steps are summed, e.g. steps costing 100 and 60 where the 60 one
 				// is infeasible give "Estimated cost: 100".
-				int num = list4.Sum((PolicyAction action) => action.TotalCost);
-				list2.Add("Estimated cost: " + num + " influence" + ((list4.Count < list3.Count) ? " (steps that will not pass the vote are not counted)" : "") + ".");
+				int cost = feasible.Sum(action => action.TotalCost);
+				lines.Add("Estimated cost: " + cost + " influence" + (feasible.Count < actions.Count ? " (steps that will not pass the vote are not counted)" : "") + ".");
 			}
-			list2.Add($"You have {(int)PlayerClan.Influence} influence.");
-			List<string> list5 = KingdomPolicyPlanner.CostPerkNotes(kingdom);
-			list2.Add((list5.Count == 0) ? "Cost perks: none active." : ("Cost perks: " + string.Join("; ", list5) + "."));
-			return list2;
+			lines.Add($"You have {(int)PlayerClan.Influence} influence.");
+			List<string> perkNotes = KingdomPolicyPlanner.CostPerkNotes(kingdom);
+			lines.Add(perkNotes.Count == 0 ? "Cost perks: none active." : "Cost perks: " + string.Join("; ", perkNotes) + ".");
+			return lines;
 		}
 
 		private List<PolicyInfoRowVM> BuildPolicyRows()
 		{
-			List<PolicyInfoRowVM> list = new List<PolicyInfoRowVM>();
+			List<PolicyInfoRowVM> rows = new List<PolicyInfoRowVM>();
 			if (_selected == null || KingdomPolicyExecutor.BlockReason() != null)
 			{
-				return list;
+				return rows;
 			}
-			List<TaleWorlds.CampaignSystem.PolicyObject> selection = ResolvePolicies(_selected, out _);
+			List<PolicyObject> selection = ResolvePolicies(_selected, out _);
 			foreach (PolicyAction item in KingdomPolicyPlanner.BuildActions(PlayerClan.Kingdom, selection))
 			{
-				string text = ((object)item.Policy.Name).ToString();
-				string operation = (item.Repeal ? "Repeal" : "Enact");
+				string name = item.Policy.Name.ToString();
+				string operation = item.Repeal ? "Repeal" : "Enact";
 				if (!item.Feasible)
 				{
-					list.Add(new PolicyInfoRowVM(text, operation, "-", "will not pass the vote"));
+					rows.Add(new PolicyInfoRowVM(name, operation, "-", "will not pass the vote"));
 					continue;
 				}
-				List<string> list2 = new List<string> { "proposal " + item.ProposalCost };
+				List<string> details = new List<string> { "proposal " + item.ProposalCost };
 				if (item.Votes.Count > 0)
 				{
 					// The player's vote is the option whose weight equals PlayerWeight; when no
 					// option matches, "none" is shown.
-					PolicyVote policyVote = item.Votes.FirstOrDefault((PolicyVote v) => v.Weight == item.PlayerWeight);
-					list2.Add("your vote: " + (policyVote?.Label ?? "none"));
+					PolicyVote vote = item.Votes.FirstOrDefault(v => v.Weight == item.PlayerWeight);
+					details.Add("your vote: " + (vote?.Label ?? "none"));
 				}
 				if (item.OverrideCost > 0)
 				{
-					list2.Add("override " + item.OverrideCost);
+					details.Add("override " + item.OverrideCost);
 				}
 				if (item.TotalCost > PlayerClan.Influence)
 				{
-					list2.Add("not enough influence");
+					details.Add("not enough influence");
 				}
-				list.Add(new PolicyInfoRowVM(text, operation, item.TotalCost + " influence", string.Join(", ", list2)));
+				rows.Add(new PolicyInfoRowVM(name, operation, item.TotalCost + " influence", string.Join(", ", details)));
 			}
-			return list;
+			return rows;
 		}
 
 		private static List<PerkInfoRowVM> BuildPerkRows()
@@ -364,14 +363,14 @@ namespace BLCharacterImport
 				PerkRow(leader.GetPerkValue(DefaultPerks.Charm.InBloom), DefaultPerks.Charm.InBloom, "Relations grow faster. Indirect: clans vote by their relations with the proposer and the sponsor."),
 				PerkRow(leader.GetPerkValue(DefaultPerks.Charm.YoungAndRespectful), DefaultPerks.Charm.YoungAndRespectful, "Relations grow faster. Indirect, as above."),
 				PerkRow(leader.GetPerkValue(DefaultPerks.Charm.Tribute), DefaultPerks.Charm.Tribute, "Relations with lords with a negative Mercy trait grow faster. Indirect, as above."),
-				new PerkInfoRowVM(((object)DefaultPolicies.RoyalPrivilege.Name).ToString(), (kingdom != null && kingdom.ActivePolicies.Contains(DefaultPolicies.RoyalPrivilege)) ? "in effect" : "not in effect", "Overriding the majority costs -20%, king only. A policy, not a perk."),
+				new PerkInfoRowVM(DefaultPolicies.RoyalPrivilege.Name.ToString(), kingdom != null && kingdom.ActivePolicies.Contains(DefaultPolicies.RoyalPrivilege) ? "in effect" : "not in effect", "Overriding the majority costs -20%, king only. A policy, not a perk."),
 				new PerkInfoRowVM("Other charm perks", "-", "Oratory, Public Speaker, Immortal Charm and the rest do not change votes or vote costs (Immortal Charm changes influence income).")
 			};
 		}
 
 		private static PerkInfoRowVM PerkRow(bool owned, PerkObject perk, string effect)
 		{
-			return new PerkInfoRowVM(((object)perk.Name).ToString(), owned ? "owned by your leader" : "not owned", effect);
+			return new PerkInfoRowVM(perk.Name.ToString(), owned ? "owned by your leader" : "not owned", effect);
 		}
 
 		private static int Percent(float bonus)
@@ -380,43 +379,43 @@ namespace BLCharacterImport
 			return (int)Math.Round(Math.Abs(bonus) * 100f);
 		}
 
-		private static List<TaleWorlds.CampaignSystem.PolicyObject> ResolvePolicies(PolicySetDto set, out List<string> unknown)
+		private static List<PolicyObject> ResolvePolicies(PolicySetDto set, out List<string> unknown)
 		{
-			List<TaleWorlds.CampaignSystem.PolicyObject> list = new List<TaleWorlds.CampaignSystem.PolicyObject>();
+			List<PolicyObject> policies = new List<PolicyObject>();
 			unknown = new List<string>();
 			foreach (string id in set.Policies)
 			{
 				// Ids match case-insensitively against the game's policy StringIds; duplicate ids
 				// in a set collapse to one policy, keeping first-seen order.
-				TaleWorlds.CampaignSystem.PolicyObject policyObject = TaleWorlds.CampaignSystem.PolicyObject.All.FirstOrDefault((TaleWorlds.CampaignSystem.PolicyObject p) => string.Equals(((MBObjectBase)p).StringId, id, StringComparison.OrdinalIgnoreCase));
-				if (policyObject == null)
+				PolicyObject policy = PolicyObject.All.FirstOrDefault(p => string.Equals(p.StringId, id, StringComparison.OrdinalIgnoreCase));
+				if (policy == null)
 				{
 					unknown.Add(id);
 				}
-				else if (!list.Contains(policyObject))
+				else if (!policies.Contains(policy))
 				{
-					list.Add(policyObject);
+					policies.Add(policy);
 				}
 			}
-			return list;
+			return policies;
 		}
 
 		private static string DescribeResult(PolicySetRunResult result)
 		{
-			List<string> list = new List<string>();
+			List<string> parts = new List<string>();
 			if (result.Enacted.Count > 0)
 			{
-				list.Add("enacted " + string.Join(", ", result.Enacted));
+				parts.Add("enacted " + string.Join(", ", result.Enacted));
 			}
 			if (result.Repealed.Count > 0)
 			{
-				list.Add("repealed " + string.Join(", ", result.Repealed));
+				parts.Add("repealed " + string.Join(", ", result.Repealed));
 			}
 			if (result.Failed.Count > 0)
 			{
-				list.Add("failed " + string.Join(", ", result.Failed));
+				parts.Add("failed " + string.Join(", ", result.Failed));
 			}
-			string text = ((list.Count == 0) ? "nothing changed" : string.Join("; ", list));
+			string text = parts.Count == 0 ? "nothing changed" : string.Join("; ", parts);
 			if (result.UnknownIds.Count > 0)
 			{
 				text = text + "; not in this game version, skipped: " + string.Join(", ", result.UnknownIds);
