@@ -61,11 +61,11 @@ namespace BLCharacterImport
                 return result;
             }
 
-            foreach (JToken token2 in builds)
+            foreach (JToken entry in builds)
             {
                 // Non-object entries arrive here as null, and ParseBuild also rejects builds with
                 // neither a creation nor a plan, so the list can be shorter than the array.
-                CharacterBuildDto build = ParseBuild(token2 as JObject);
+                CharacterBuildDto build = ParseBuild(entry as JObject);
                 if (build != null) result.Builds.Add(build);
             }
             return result;

@@ -5,7 +5,6 @@ using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.CharacterDevelopment;
 using TaleWorlds.CampaignSystem.GameState;
 using TaleWorlds.Core;
-using TaleWorlds.Core.ImageIdentifiers;
 using TaleWorlds.Library;
 
 namespace BLCharacterImport
@@ -74,11 +73,11 @@ namespace BLCharacterImport
                 .Select(build => new InquiryElement(
                     build,
                     build.Name + (current != null && current.Id == build.Id ? " (current)" : ""),
-                    (ImageIdentifier)null))
+                    null))
                 .ToList();
             // A sentinel object rather than null marks "off", so it can be told apart from an
             // empty selection.
-            elements.Add(new InquiryElement(DeveloperSession.OffChoice, "No automatic development", (ImageIdentifier)null));
+            elements.Add(new InquiryElement(DeveloperSession.OffChoice, "No automatic development", null));
 
             var inquiry = new MultiSelectionInquiryData(
                 "GalriDor - development plan for " + hero.Name?.ToString(),

@@ -14,7 +14,7 @@ namespace BLCharacterImport
     /// </summary>
     public sealed class PolicyAction
     {
-        public TaleWorlds.CampaignSystem.PolicyObject Policy;
+        public PolicyObject Policy;
         public bool Repeal;
         public int ProposalCost;
         public int SupportCost;

@@ -39,7 +39,7 @@ namespace BLCharacterImport
         {
             if (!ImportSession.NarrativeQueued) return;
             var build = ImportSession.PendingBuild;
-            var state = TaleWorlds.Core.GameStateManager.Current?.ActiveState
+            var state = GameStateManager.Current?.ActiveState
                 as CharacterCreationState;
             if (build == null || state == null ||
                 !(state.CharacterCreationManager.CurrentStage is CharacterCreationNarrativeStage))
