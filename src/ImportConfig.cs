@@ -104,9 +104,8 @@ namespace BLCharacterImport
         public static bool IsConfigured => !string.IsNullOrWhiteSpace(Token);
 
         /// <summary>Key set in MCM, or the test override is active.</summary>
-        public static bool KeyAvailable => !TestOverrideActive
-            ? !string.IsNullOrWhiteSpace(Settings()?.ModKey)
-            : true;
+        public static bool KeyAvailable => TestOverrideActive
+            || !string.IsNullOrWhiteSpace(Settings()?.ModKey);
 
         /// <summary>True when the MCM settings instance is unavailable outside the test override.</summary>
         public static bool SettingsMissing => !TestOverrideActive && Settings() == null;
